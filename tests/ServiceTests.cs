@@ -104,7 +104,7 @@ public class ServiceTests
         }
     }
 
-    static string Today(DateTime day)
+    static string DueOn(DateTime day)
     {
         return day.Day + ", " + day.Month + ", " + day.Year;
     }
@@ -143,11 +143,11 @@ public class ServiceTests
     {
         DateTime now = DateTime.Now;
         MakeDatabase(
-            "1, 'ann', 'pw1', 'Way2SMS', '111', 'Hi & bye', 'Once Time', " + Today(now),
-            "2, 'bob', 'pw2', 'SMSFI', '222', 'two', 'Weekly', " + Today(now),
-            "3, 'cy', 'pw3', '160By2', '333', 'three', 'Monthly', " + Today(now),
-            "4, 'di', 'pw4', 'Nobody', '444', 'four', 'Yearly', " + Today(now),
-            "5, 'ed', 'pw5', 'Way2SMS', '555', 'later', 'Every Day', " + Today(now.AddDays(2)));
+            "1, 'ann', 'pw1', 'Way2SMS', '111', 'Hi & bye', 'Once Time', " + DueOn(now),
+            "2, 'bob', 'pw2', 'SMSFI', '222', 'two', 'Weekly', " + DueOn(now),
+            "3, 'cy', 'pw3', '160By2', '333', 'three', 'Monthly', " + DueOn(now),
+            "4, 'di', 'pw4', 'Nobody', '444', 'four', 'Yearly', " + DueOn(now),
+            "5, 'ed', 'pw5', 'Way2SMS', '555', 'later', 'Every Day', " + DueOn(now.AddDays(2)));
         int port = FreePort();
         List<string> received = new List<string>();
         HttpListener listener = new HttpListener();
@@ -185,7 +185,7 @@ public class ServiceTests
     [Fact]
     public void TimerTickTracesFailuresWithoutThePassword()
     {
-        MakeDatabase("1, 'ann', 'secret', 'Way2SMS', '111', 'hi', 'Weekly', " + Today(DateTime.Now));
+        MakeDatabase("1, 'ann', 'secret', 'Way2SMS', '111', 'hi', 'Weekly', " + DueOn(DateTime.Now));
         Tick(FreePort());
         string trace = File.ReadAllText(TraceFile);
         Assert.Contains("http://sms-gateway.example/sms/sms.aspx?uid=ann&pwd=%2A%2A%2A%2A&msg=hi&phone=111&provider=way2sms", trace);
