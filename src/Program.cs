@@ -46,7 +46,7 @@ namespace SendMessages_012.Services
             }
             catch (Exception ex)
             {
-                ex.Message.ToString();
+                TraceService(ex.Message);
             }
         }
     }

@@ -60,7 +60,10 @@ namespace SendMessages_012.Services
 
         private void OnElapsedTime(object source, ElapsedEventArgs e)
         {
-            newLatter();
+            if (flag) return;
+            flag = true;
+            try { newLatter(); }
+            finally { flag = false; }
         }
 
         private void TraceService(string content)
@@ -87,6 +90,7 @@ namespace SendMessages_012.Services
                 DataTable dt = dtTableReturn("SELECT * FROM ServiceSMS WHERE RTS_Day = " + DateTime.Now.Day + " AND RTS_Month = " + DateTime.Now.Month + " AND RTS_Year = " + DateTime.Now.Year + " Order by ID DESC");
                 if (dt.Rows.Count > 0)
                 {
+                    bool failed = false;
                     foreach (DataRow dr in dt.Rows)
                     {
                         int id = (int)dr["ID"];
@@ -109,7 +113,8 @@ namespace SendMessages_012.Services
                         catch (Exception ex)
                         {
                             TraceService(ex.Message.ToString() + Environment.NewLine + GetMultipleRecipients(userName, "****", senderID, number, message) + Environment.NewLine);
-                            return;
+                            failed = true;
+                            continue;
                         }
                         resp.Close();
                         System.Threading.Thread.Sleep(5000);
@@ -118,31 +123,31 @@ namespace SendMessages_012.Services
                         {
                             case "Once Time":
                                 using (AccessDB db4 = new AccessDB(Program.dbUrL, Program.dbPassword))
-                                { db4.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = " + DateTime.Now.AddDays(1).ToShortDateString() + ", RTS_Day = " + DateTime.Now.AddDays(1).Day + ", RTS_Month=" + DateTime.Now.AddDays(1).Month + ", RTS_Year=" + DateTime.Now.AddDays(1).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
+                                { db4.ExecNonQuery("UPDATE ServiceSMS SET RTS_Day = NULL, RTS_Month = NULL, RTS_Year = NULL,SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
                                 break;
 
                             case "Every Day":
                                 using (AccessDB db3 = new AccessDB(Program.dbUrL, Program.dbPassword))
-                                { db3.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = " + DateTime.Now.AddDays(1).ToShortDateString() + ", RTS_Day = " + DateTime.Now.AddDays(1).Day + ", RTS_Month=" + DateTime.Now.AddDays(1).Month + ", RTS_Year=" + DateTime.Now.AddDays(1).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'   WHERE ID = " + id + " "); }
+                                { db3.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = '" + DateTime.Now.AddDays(1).ToShortDateString() + "', RTS_Day = " + DateTime.Now.AddDays(1).Day + ", RTS_Month=" + DateTime.Now.AddDays(1).Month + ", RTS_Year=" + DateTime.Now.AddDays(1).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'   WHERE ID = " + id + " "); }
                                 break;
 
                             case "Weekly":
                                 using (AccessDB db2 = new AccessDB(Program.dbUrL, Program.dbPassword))
-                                { db2.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = " + DateTime.Now.AddDays(7).ToShortDateString() + ", RTS_Day = " + DateTime.Now.AddDays(7).Day + ", RTS_Month=" + DateTime.Now.AddDays(7).Month + ", RTS_Year=" + DateTime.Now.AddDays(7).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
+                                { db2.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = '" + DateTime.Now.AddDays(7).ToShortDateString() + "', RTS_Day = " + DateTime.Now.AddDays(7).Day + ", RTS_Month=" + DateTime.Now.AddDays(7).Month + ", RTS_Year=" + DateTime.Now.AddDays(7).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
                                 break;
 
                             case "Monthly":
                                 using (AccessDB db1 = new AccessDB(Program.dbUrL, Program.dbPassword))
-                                { db1.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = " + DateTime.Now.AddMonths(1).ToShortDateString() + ", RTS_Day = " + DateTime.Now.AddMonths(1).Day + ", RTS_Month=" + DateTime.Now.AddMonths(1).Month + ", RTS_Year=" + DateTime.Now.AddMonths(1).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
+                                { db1.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = '" + DateTime.Now.AddMonths(1).ToShortDateString() + "', RTS_Day = " + DateTime.Now.AddMonths(1).Day + ", RTS_Month=" + DateTime.Now.AddMonths(1).Month + ", RTS_Year=" + DateTime.Now.AddMonths(1).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
                                 break;
 
                             case "Yearly":
                                 using (AccessDB db = new AccessDB(Program.dbUrL, Program.dbPassword))
-                                { db.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = " + DateTime.Now.AddYears(1).ToShortDateString() + ", RTS_Day = " + DateTime.Now.AddYears(1).Day + ", RTS_Month=" + DateTime.Now.AddYears(1).Month + ", RTS_Year=" + DateTime.Now.AddYears(1).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
+                                { db.ExecNonQuery("UPDATE ServiceSMS SET RTS_Date = '" + DateTime.Now.AddYears(1).ToShortDateString() + "', RTS_Day = " + DateTime.Now.AddYears(1).Day + ", RTS_Month=" + DateTime.Now.AddYears(1).Month + ", RTS_Year=" + DateTime.Now.AddYears(1).Year + ",SentDateTime ='" + DateTime.Now.ToLongDateString() + "'  WHERE ID = " + id + " "); }
                                 break;
                         }
                     }
-                    TraceService("Sending Success....");
+                    if (!failed) TraceService("Sending Success....");
                 }
             }
             catch (Exception ex)
@@ -191,7 +196,7 @@ namespace SendMessages_012.Services
                     break;
             }
 
-            urlLink = "http://sms-gateway.example/sms/sms.aspx?uid={0}&pwd={1}&msg={2}&phone={3}&provider={4}";
+            urlLink = "https://sms-gateway.example/sms/sms.aspx?uid={0}&pwd={1}&msg={2}&phone={3}&provider={4}";
 
             urlLink = String.Format(urlLink,
                 Uri.EscapeDataString(userName),

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.Data;
@@ -9,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.Threading;
 using Daldevel.Data;
@@ -21,6 +21,7 @@ public class ServiceTests
 {
     static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
     const string TraceFile = @"d:\ScheduledService.txt";
+    static readonly X509Certificate2 GatewayCertificate = new X509Certificate2(Path.Combine(Output, "gateway.pfx"), "");
 
     public ServiceTests()
     {
@@ -132,10 +133,29 @@ public class ServiceTests
         return port;
     }
 
-    static void Tick(int proxyPort)
+    // Runs the timer ticks of the given services a second apart, each on its own thread as the timer does,
+    // through the stand-in gateway as their proxy, and returns the lines that the gateway printed.
+    static string[] Tick(params SMSSchedulerService[] services)
     {
-        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + proxyPort);
-        Call(new SMSSchedulerService(), "OnElapsedTime", null, null);
+        int port = FreePort();
+        ProcessStartInfo start = new ProcessStartInfo("mono", "SmsGateway.exe gateway.pfx " + port)
+        { WorkingDirectory = Output, UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process gateway = Process.Start(start))
+        {
+            gateway.StandardOutput.ReadLine();
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                certificate.GetCertHashString() == GatewayCertificate.GetCertHashString();
+            Thread[] ticks = services.Select(service => new Thread(() => Call(service, "OnElapsedTime", null, null))).ToArray();
+            foreach (Thread tick in ticks)
+            {
+                tick.Start();
+                Thread.Sleep(1000);
+            }
+            foreach (Thread tick in ticks) tick.Join();
+            gateway.Kill();
+            return gateway.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
     }
 
     [Fact]
@@ -148,53 +168,42 @@ public class ServiceTests
             "3, 'cy', 'pw3', '160By2', '333', 'three', 'Monthly', " + DueOn(now),
             "4, 'di', 'pw4', 'Nobody', '444', 'four', 'Yearly', " + DueOn(now),
             "5, 'ed', 'pw5', 'Way2SMS', '555', 'later', 'Every Day', " + DueOn(now.AddDays(2)));
-        int port = FreePort();
-        List<string> received = new List<string>();
-        HttpListener listener = new HttpListener();
-        listener.Prefixes.Add("http://*:" + port + "/");
-        listener.Start();
-        new Thread(() =>
-        {
-            while (true)
-            {
-                HttpListenerContext context = listener.GetContext();
-                lock (received) received.Add(context.Request.RawUrl);
-                context.Response.Close();
-            }
-        }) { IsBackground = true }.Start();
+        SMSSchedulerService service = new SMSSchedulerService();
 
-        Tick(port);
-        listener.Abort();
-
+        // The second tick comes while the first still sends, and must send nothing again.
         Assert.Equal(new[]
         {
-            "http://sms-gateway.example/sms/sms.aspx?uid=di&pwd=pw4&msg=four&phone=444&provider=",
-            "http://sms-gateway.example/sms/sms.aspx?uid=cy&pwd=pw3&msg=three&phone=333&provider=160by2",
-            "http://sms-gateway.example/sms/sms.aspx?uid=bob&pwd=pw2&msg=two&phone=222&provider=msmfi",
-            "http://sms-gateway.example/sms/sms.aspx?uid=ann&pwd=pw1&msg=Hi%20%26%20bye&phone=111&provider=way2sms",
-        }, received);
-        AssertDate(now.AddDays(1), Row(1));
+            "provider= phone=444 uid=di msg=four",
+            "provider=160by2 phone=333 uid=cy msg=three",
+            "provider=msmfi phone=222 uid=bob msg=two",
+            "provider=way2sms phone=111 uid=ann msg=Hi & bye",
+        }, Tick(service, service));
+        DataRow once = Row(1);
+        Assert.Equal(new[] { DBNull.Value, DBNull.Value, DBNull.Value }, new[] { once["RTS_Day"], once["RTS_Month"], once["RTS_Year"] });
         AssertDate(now.AddDays(7), Row(2));
+        Assert.Equal(now.AddDays(7).ToShortDateString(), Row(2)["RTS_Date"]);
         AssertDate(now.AddMonths(1), Row(3));
         AssertDate(now.AddYears(1), Row(4));
         AssertDate(now.AddDays(2), Row(5));
-        Assert.Equal(now.ToLongDateString(), Row(1)["SentDateTime"]);
+        Assert.Equal(now.ToLongDateString(), once["SentDateTime"]);
         Assert.EndsWith("Sending Success...." + Environment.NewLine, File.ReadAllText(TraceFile));
     }
 
     [Fact]
-    public void TimerTickTracesFailuresWithoutThePassword()
+    public void TimerTickTracesAFailedSendWithoutThePasswordAndGoesOn()
     {
-        MakeDatabase("1, 'ann', 'secret', 'Way2SMS', '111', 'hi', 'Weekly', " + DueOn(DateTime.Now));
-        Tick(FreePort());
+        MakeDatabase(
+            "1, 'bob', 'pw', 'Way2SMS', '222', 'next', 'Weekly', " + DueOn(DateTime.Now),
+            "2, 'ann', 'secret', 'Way2SMS', 'none', 'hi', 'Weekly', " + DueOn(DateTime.Now));
+        Assert.Equal(new[] { "provider=way2sms phone=222 uid=bob msg=next" }, Tick(new SMSSchedulerService()));
         string trace = File.ReadAllText(TraceFile);
-        Assert.Contains("http://sms-gateway.example/sms/sms.aspx?uid=ann&pwd=%2A%2A%2A%2A&msg=hi&phone=111&provider=way2sms", trace);
+        Assert.Contains("https://sms-gateway.example/sms/sms.aspx?uid=ann&pwd=%2A%2A%2A%2A&msg=hi&phone=none&provider=way2sms", trace);
         Assert.DoesNotContain("secret", trace);
         Assert.DoesNotContain("Sending Success", trace);
-        AssertDate(DateTime.Now, Row(1));
+        AssertDate(DateTime.Now, Row(2));
 
         Program.dbUrL = Path.GetFullPath("empty.db");
-        Tick(FreePort());
+        Tick(new SMSSchedulerService());
         Assert.Contains("no such table: ServiceSMS", File.ReadAllText(TraceFile));
     }
 }
