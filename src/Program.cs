@@ -10,7 +10,7 @@ namespace SendMessages_012.Services
 
         static void Main()
         {
-            SetRecommendedInfo();
+            ReadSettings();
             TraceService("****");
             TraceService(dbUrL);
             ServiceBase[] ServicesToRun;
@@ -31,7 +31,7 @@ namespace SendMessages_012.Services
             m_streamWriter.Close();
         }
 
-        private static void SetRecommendedInfo()
+        private static void ReadSettings()
         {
             try
             {

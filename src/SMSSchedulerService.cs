@@ -62,7 +62,7 @@ namespace SendMessages_012.Services
         {
             if (flag) return;
             flag = true;
-            try { newLatter(); }
+            try { SendDueMessages(); }
             finally { flag = false; }
         }
 
@@ -82,12 +82,12 @@ namespace SendMessages_012.Services
             TraceService("Service stopped on" + DateTime.Now);
         }
 
-        private void newLatter()
+        private void SendDueMessages()
         {
             TraceService("Sending STart..");
             try
             {
-                DataTable dt = dtTableReturn("SELECT * FROM ServiceSMS WHERE RTS_Day = " + DateTime.Now.Day + " AND RTS_Month = " + DateTime.Now.Month + " AND RTS_Year = " + DateTime.Now.Year + " Order by ID DESC");
+                DataTable dt = GetTable("SELECT * FROM ServiceSMS WHERE RTS_Day = " + DateTime.Now.Day + " AND RTS_Month = " + DateTime.Now.Month + " AND RTS_Year = " + DateTime.Now.Year + " Order by ID DESC");
                 if (dt.Rows.Count > 0)
                 {
                     bool failed = false;
@@ -99,9 +99,9 @@ namespace SendMessages_012.Services
                         string senderID = dr["ProviderSite"].ToString();
                         string number = dr["MobileNo"].ToString();
                         string message = dr["Message"].ToString();
-                        string srtSMSRotation = dr["SMSRotation"].ToString();
+                        string rotation = dr["SMSRotation"].ToString();
 
-                        url = GetMultipleRecipients(userName, password, senderID, number, message);
+                        url = GetSmsUrl(userName, password, senderID, number, message);
 
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                         req.Timeout = 30000;
@@ -112,14 +112,14 @@ namespace SendMessages_012.Services
                         }
                         catch (Exception ex)
                         {
-                            TraceService(ex.Message.ToString() + Environment.NewLine + GetMultipleRecipients(userName, "****", senderID, number, message) + Environment.NewLine);
+                            TraceService(ex.Message.ToString() + Environment.NewLine + GetSmsUrl(userName, "****", senderID, number, message) + Environment.NewLine);
                             failed = true;
                             continue;
                         }
                         resp.Close();
                         System.Threading.Thread.Sleep(5000);
 
-                        switch (srtSMSRotation)
+                        switch (rotation)
                         {
                             case "Once Time":
                                 using (AccessDB db4 = new AccessDB(Program.dbUrL, Program.dbPassword))
@@ -156,17 +156,17 @@ namespace SendMessages_012.Services
             }
         }
 
-        private DataTable dtTableReturn(string strQuerySTring)
+        private DataTable GetTable(string query)
         {
             DataTable dttable = null;
             using (AccessDB AccDB = new AccessDB(Program.dbUrL, Program.dbPassword))
             {
-                dttable = AccDB.ExecQuery(strQuerySTring, EnDBOperation.Query, "table").Tables[0];
+                dttable = AccDB.ExecQuery(query, EnDBOperation.Query, "table").Tables[0];
             }
             return dttable;
         }
 
-        private string GetMultipleRecipients(string userName, string password, string senderID, string number, string message)
+        private string GetSmsUrl(string userName, string password, string senderID, string number, string message)
         {
             string urlLink = String.Empty;
             string strSenderID = String.Empty;
