@@ -112,7 +112,7 @@ namespace SendMessages_012.Services
                         }
                         catch (Exception ex)
                         {
-                            TraceService(ex.Message.ToString() + Environment.NewLine + GetSmsUrl(userName, "****", senderID, number, message) + Environment.NewLine);
+                            TraceService(ex.Message + Environment.NewLine + GetSmsUrl(userName, "****", senderID, number, message) + Environment.NewLine);
                             failed = true;
                             continue;
                         }
@@ -152,23 +152,20 @@ namespace SendMessages_012.Services
             }
             catch (Exception ex)
             {
-                TraceService(ex.Message.ToString());
+                TraceService(ex.Message);
             }
         }
 
         private DataTable GetTable(string query)
         {
-            DataTable dttable = null;
             using (AccessDB AccDB = new AccessDB(Program.dbUrL, Program.dbPassword))
             {
-                dttable = AccDB.ExecQuery(query, EnDBOperation.Query, "table").Tables[0];
+                return AccDB.ExecQuery(query, EnDBOperation.Query, "table").Tables[0];
             }
-            return dttable;
         }
 
         private string GetSmsUrl(string userName, string password, string senderID, string number, string message)
         {
-            string urlLink = String.Empty;
             string strSenderID = String.Empty;
             switch (senderID)
             {
@@ -196,7 +193,7 @@ namespace SendMessages_012.Services
                     break;
             }
 
-            urlLink = "https://sms-gateway.example/sms/sms.aspx?uid={0}&pwd={1}&msg={2}&phone={3}&provider={4}";
+            string urlLink = "https://sms-gateway.example/sms/sms.aspx?uid={0}&pwd={1}&msg={2}&phone={3}&provider={4}";
 
             urlLink = String.Format(urlLink,
                 Uri.EscapeDataString(userName),
